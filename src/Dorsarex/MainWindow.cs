@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -19,7 +23,7 @@ public class MainWindow : Window
     private readonly TextBlock _sign = new();
     private readonly Border _statusBox = new() { CornerRadius = new CornerRadius(8), Padding = new Thickness(16) };
     private readonly Button _power = new() { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center, Padding = new Thickness(12) };
-    private readonly TextBlock _message = new() { TextWrapping = TextWrapping.Wrap };
+    private readonly TextBlock _message = new() { TextWrapping = TextWrapping.Wrap, IsVisible = false };
     private readonly StackPanel _groups = new() { Spacing = 12 };
     private readonly ContentControl _page = new();
     private readonly Control _connectionPage, _settingsPage;
@@ -41,7 +45,13 @@ public class MainWindow : Window
         _power.Click += async (_, _) => await TogglePower();
         _power.Background = Brush("CwPrimary");
         _statusBox.Child = new StackPanel { Spacing = 4, Children = { _status, _sign } };
-        _connectionPage = new StackPanel { Margin = new Thickness(20), Spacing = 12, Children = { _statusBox, _power, _message, _groups } };
+        var add = new Button { Content = Localizer.Translate("add") };
+        var fromClipboard = new MenuItem { Header = Localizer.Translate("fromClipboard") };
+        fromClipboard.Click += async (_, _) => await Add(Clipboard is { } c ? await c.TryGetTextAsync() : null, fromClipboard: true);
+        var enterLink = new MenuItem { Header = Localizer.Translate("enterLink") };
+        enterLink.Click += async (_, _) => await EnterLink();
+        add.Flyout = new MenuFlyout { Items = { fromClipboard, enterLink } };
+        _connectionPage = new StackPanel { Margin = new Thickness(20), Spacing = 12, Children = { _statusBox, _power, add, _message, _groups } };
         _settingsPage = new StackPanel { Margin = new Thickness(20), Spacing = 12 };
 
         var nav = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(20, 12, 20, 0) };
@@ -66,6 +76,14 @@ public class MainWindow : Window
             Hide();
         };
         Refresh();
+    }
+
+    private static Button SmallButton(string key, Action click)
+    {
+        var button = new Button { Content = Localizer.Translate(key), FontSize = 12, Margin = new Thickness(6, 0, 0, 0) };
+        button.Click += (_, _) => click();
+        DockPanel.SetDock(button, Dock.Right);
+        return button;
     }
 
     private static IBrush? Brush(string key) =>
@@ -122,9 +140,120 @@ public class MainWindow : Window
         await Task.CompletedTask;
     }
 
+    /// <summary>Adds what a link holds: an http(s) URL is a subscription, a
+    /// dorsarex://import# link brings another device's settings, share links
+    /// go to Local.</summary>
+    public async Task Add(string? text, bool fromClipboard = false)
+    {
+        text = text?.Trim() ?? "";
+        if (text == "")
+        {
+            if (fromClipboard) Show(Localizer.Translate("clipboardEmpty"));
+            return;
+        }
+        try
+        {
+            if (text.StartsWith(Transfer.QrPrefix))
+            {
+                if (Transfer.FromQrText(text) is not { } data) throw new FormatException();
+                await Imported(Transfer.Import(_settings, data));
+                Show(Localizer.Translate("transferGot"));
+            }
+            else if (text.StartsWith("http://") || text.StartsWith("https://"))
+            {
+                var label = Settings.DefaultLabel(text);
+                if (_settings.Subscriptions.Any(e => e.Label == label))
+                {
+                    Show(Localizer.Translate("subExists"));
+                    return;
+                }
+                var sub = new SubEntry { Url = text, Label = label };
+                _settings.Subscriptions.Add(sub);
+                _settings.Save();
+                Show("");
+                await UpdateSub(sub);
+            }
+            else
+            {
+                var servers = text.Split('\n').Select(Links.Parse).OfType<ServerEntry>().ToList();
+                if (servers.Count == 0) throw new FormatException();
+                _settings.Local.AddRange(servers);
+                _settings.Save();
+                Show(Localizer.Translate("proxyAdded"));
+            }
+        }
+        catch (Exception e) when (e is FormatException or InvalidDataException or JsonException)
+        {
+            Show(Localizer.Translate("invalidLink"));
+        }
+        Refresh();
+    }
+
+    private async Task EnterLink()
+    {
+        var box = new TextBox { PlaceholderText = Localizer.Translate("linkHint"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 80 };
+        var dialog = new Window
+        {
+            Title = Localizer.Translate("enterLink"),
+            Width = 420,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Background = Brush("CwBackground"),
+        };
+        var ok = new Button { Content = Localizer.Translate("add"), Background = Brush("CwPrimary") };
+        ok.Click += (_, _) => dialog.Close(box.Text);
+        var cancel = new Button { Content = Localizer.Translate("cancel") };
+        cancel.Click += (_, _) => dialog.Close(null);
+        dialog.Content = new StackPanel
+        {
+            Margin = new Thickness(16),
+            Spacing = 12,
+            Children = { box, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, ok } } },
+        };
+        await Add(await dialog.ShowDialog<string?>(this));
+    }
+
+    /// <summary>Updates the subscriptions that an import brought.</summary>
+    private async Task Imported(Transfer.Result result)
+    {
+        foreach (var url in result.AddedSubs)
+            if (_settings.Subscriptions.FirstOrDefault(e => e.Url == url) is { } sub)
+                await UpdateSub(sub);
+        Refresh();
+    }
+
+    private async Task UpdateSub(SubEntry sub)
+    {
+        try
+        {
+            await Links.Update(_settings, sub);
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or FormatException)
+        {
+            Show(sub.Label + ": " + e.Message);
+        }
+        Refresh();
+    }
+
+    public void Delete(string groupKey, int index = -1)
+    {
+        var servers = Servers(groupKey);
+        if (index >= 0 ? groupKey == _settings.SelectedSub && servers[index].Name == _settings.SelectedServer
+            : groupKey == _settings.SelectedSub)
+        {
+            _settings.SelectedSub = "";
+            _settings.SelectedServer = "";
+        }
+        if (index >= 0) servers.RemoveAt(index);
+        else _settings.Subscriptions.RemoveAll(e => e.Url == groupKey);
+        _settings.Save();
+        Refresh();
+    }
+
     private void Show(string text)
     {
         _message.Text = text;
+        _message.IsVisible = text != "";
     }
 
     /// <summary>Redraws the status and the servers, then tells the tray.</summary>
@@ -142,7 +271,15 @@ public class MainWindow : Window
         foreach (var group in ServerGroups)
         {
             var list = new StackPanel { Spacing = 4 };
-            list.Children.Add(new TextBlock { Text = group.Title, FontWeight = FontWeight.SemiBold, Foreground = Brush("CwPrimaryLight") });
+            var header = new DockPanel();
+            if (group.Key != "")
+            {
+                var sub = _settings.Subscriptions.First(e => e.Url == group.Key);
+                header.Children.Add(SmallButton("delete", () => Delete(group.Key)));
+                header.Children.Add(SmallButton("updateSub", async () => await UpdateSub(sub)));
+            }
+            header.Children.Add(new TextBlock { Text = group.Title, FontWeight = FontWeight.SemiBold, Foreground = Brush("CwPrimaryLight"), VerticalAlignment = VerticalAlignment.Center });
+            list.Children.Add(header);
             int selected = SelectedIndexIn(group.Key);
             for (int i = 0; i < group.Names.Count; i++)
             {
@@ -154,7 +291,15 @@ public class MainWindow : Window
                     Background = Brush(i == selected ? "CwPrimaryContainer" : "CwSurfaceVariant"),
                 };
                 server.Click += async (_, _) => await SelectServer(group.Key, index);
-                list.Children.Add(server);
+                if (group.Key != "")
+                {
+                    list.Children.Add(server);
+                    continue;
+                }
+                var row = new DockPanel();
+                row.Children.Add(SmallButton("delete", () => Delete("", index)));
+                row.Children.Add(server);
+                list.Children.Add(row);
             }
             _groups.Children.Add(new Border
             {
