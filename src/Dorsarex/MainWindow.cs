@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -126,18 +127,50 @@ public class MainWindow : Window
         _settings.SelectedServer = servers[index].Name;
         _settings.Save();
         Refresh();
-        await Task.CompletedTask;
+        // While connected the new server starts at once.
+        if (IsRunning && Selected is { } server)
+            await CallService(() => Service.Start(XrayConfig.Build(_settings, server)), "switchedIn");
     }
 
     public async Task TogglePower()
     {
-        await Task.CompletedTask;
+        if (IsBusy) return;
+        if (IsRunning)
+            await CallService(Service.Stop, null);
+        else if (Selected is { } server)
+            await CallService(() => Service.Start(XrayConfig.Build(_settings, server)), "upIn");
+        else
+            Show(Localizer.Translate("addServerFirst"));
     }
 
     /// <summary>Stops a running connection before the app exits.</summary>
     public async Task StopForExit()
     {
-        await Task.CompletedTask;
+        if (IsRunning) await CallService(Service.Stop, null);
+    }
+
+    /// <summary>Busy while the service works; then its state, the time it
+    /// took under signKey, or its error.</summary>
+    private async Task CallService(Func<Task<bool>> call, string? signKey)
+    {
+        IsBusy = true;
+        SignText = "…";
+        Show("");
+        Refresh();
+        var watch = Stopwatch.StartNew();
+        try
+        {
+            IsRunning = await call();
+            SignText = IsRunning && signKey != null ? Localizer.Format(signKey, watch.ElapsedMilliseconds) : null;
+        }
+        catch (ServiceException e)
+        {
+            IsRunning = false;
+            SignText = null;
+            Show(e.Text);
+        }
+        IsBusy = false;
+        Refresh();
     }
 
     /// <summary>Adds what a link holds: an http(s) URL is a subscription, a

@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Dorsarex;
 
 [assembly: AvaloniaTestApplication(typeof(Dorsarex.Tests.TestApp))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Dorsarex.Tests;
 
