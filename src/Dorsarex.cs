@@ -69,6 +69,7 @@ public static class Localizer
         ["transferNothingNew"] = ("Nothing new: all of it is here already.", "Ничего нового: всё это здесь уже есть."),
         ["transferRulesSkipped"] = ("Rules for Android apps only, skipped: {0}.", "Пропущено правил только для приложений Android: {0}."),
         ["transferReceive"] = ("Receive from another device", "Получить с другого устройства"),
+        ["transferReceiveButton"] = ("Receive", "Получить"),
         ["transferReceiveSummary"] = ("Enter the code shown on the other device", "Ввести код, показанный на другом устройстве"),
         ["transferPreparing"] = ("Encrypting and sending…", "Шифрую и отправляю…"),
         ["transferCodeNote"] = ("Enter this code on the other device (Settings → Receive). Valid for {0}, once.",

@@ -16,7 +16,8 @@ public static class Program
             e.Cancel = true;
             stop.Cancel();
         };
-        Console.WriteLine("service: pipe Dorsarex");
+        using var transfer = TransferStub.Start("http://127.0.0.1:8787/dorsarex/transfer/");
+        Console.WriteLine("service: pipe Dorsarex; transfer: http://127.0.0.1:8787/dorsarex/transfer/");
         try
         {
             await ServiceStub.Run("Dorsarex", stop.Token);

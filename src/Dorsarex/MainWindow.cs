@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia;
@@ -11,6 +12,8 @@ using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 
 namespace Dorsarex;
 
@@ -28,6 +31,11 @@ public class MainWindow : Window
     private readonly StackPanel _groups = new() { Spacing = 12 };
     private readonly ContentControl _page = new();
     private readonly Control _connectionPage, _settingsPage;
+    private readonly List<(Transfer.Parts Part, CheckBox Box)> _parts = new();
+    private readonly TextBlock _transferStatus = Note(""), _code = new() { FontSize = 28, FontWeight = FontWeight.Bold }, _codeNote = Note(""), _qrNote = Note("");
+    private readonly Image _qr = new() { Width = 240, Height = 240, HorizontalAlignment = HorizontalAlignment.Left, IsVisible = false };
+    private readonly TextBlock _receiveStatus = Note("");
+    private DispatcherTimer? _countdown;
 
     /// <summary>Raised whenever something the tray shows changes.</summary>
     public event Action? StateChanged;
@@ -40,7 +48,7 @@ public class MainWindow : Window
     {
         Title = "Dorsarex";
         Width = 460;
-        Height = 640;
+        Height = 720;
         Background = Brush("CwBackground");
 
         _power.Click += async (_, _) => await TogglePower();
@@ -53,7 +61,7 @@ public class MainWindow : Window
         enterLink.Click += async (_, _) => await EnterLink();
         add.Flyout = new MenuFlyout { Items = { fromClipboard, enterLink } };
         _connectionPage = new StackPanel { Margin = new Thickness(20), Spacing = 12, Children = { _statusBox, _power, add, _message, _groups } };
-        _settingsPage = new StackPanel { Margin = new Thickness(20), Spacing = 12 };
+        _settingsPage = new StackPanel { Margin = new Thickness(20), Spacing = 12, Children = { TransferCard() } };
 
         var nav = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(20, 12, 20, 0) };
         foreach (var (key, page) in new[] { ("navConnection", _connectionPage), ("settings", _settingsPage) })
@@ -77,6 +85,137 @@ public class MainWindow : Window
             Hide();
         };
         Refresh();
+    }
+
+    private static TextBlock Note(string key) => new()
+    {
+        Text = key == "" ? "" : Localizer.Translate(key),
+        TextWrapping = TextWrapping.Wrap,
+        Foreground = Brush("CwOnSurfaceVariant"),
+    };
+
+    private static Control Titled(string title, string summary) => new StackPanel
+    {
+        Children = { new TextBlock { Text = Localizer.Translate(title), TextWrapping = TextWrapping.Wrap }, Note(summary) },
+    };
+
+    /// <summary>The Settings page's card that sends settings to another
+    /// device, or receives them, by a one-time code or a QR code.</summary>
+    private Control TransferCard()
+    {
+        var send = new StackPanel { Spacing = 8, Children = { Note("transferWhat") } };
+        foreach (var (part, title, summary) in new[]
+        {
+            (Transfer.Parts.Servers, "partServers", "partServersSummary"),
+            (Transfer.Parts.Presets, "presets", "partPresetsSummary"),
+            (Transfer.Parts.Countries, "countries", "partCountriesSummary"),
+            (Transfer.Parts.Rules, "rules", "partRulesSummary"),
+            (Transfer.Parts.Dns, "partDns", "partDnsSummary"),
+        })
+        {
+            var box = new CheckBox { Content = Titled(title, summary), IsChecked = true };
+            _parts.Add((part, box));
+            send.Children.Add(box);
+        }
+        var sendButton = new Button { Content = Localizer.Translate("transferSendButton"), Background = Brush("CwPrimary") };
+        sendButton.Click += async (_, _) => await SendSettings();
+        send.Children.Add(sendButton);
+        foreach (var c in new Control[] { _transferStatus, _code, _codeNote, _qr, _qrNote }) send.Children.Add(c);
+
+        var codeBox = new TextBox { Width = 260, HorizontalAlignment = HorizontalAlignment.Left, FontSize = 18 };
+        var receiveButton = new Button { Content = Localizer.Translate("transferReceiveButton"), Background = Brush("CwPrimary") };
+        receiveButton.Click += async (_, _) => await ReceiveSettings(codeBox.Text ?? "");
+        var receive = new StackPanel { Spacing = 8, Children = { codeBox, Note("transferEnterCode"), receiveButton, _receiveStatus } };
+
+        return new Border
+        {
+            Background = Brush("CwSurface"),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(12),
+            Child = new StackPanel
+            {
+                Spacing = 8,
+                Children =
+                {
+                    new TextBlock { Text = Localizer.Translate("transfer"), FontWeight = FontWeight.SemiBold, Foreground = Brush("CwPrimaryLight") },
+                    new Expander { Header = Titled("transferSend", "transferSendSummary"), Content = send, HorizontalAlignment = HorizontalAlignment.Stretch },
+                    new Expander { Header = Titled("transferReceive", "transferReceiveSummary"), Content = receive, HorizontalAlignment = HorizontalAlignment.Stretch },
+                },
+            },
+        };
+    }
+
+    /// <summary>Sends the chosen parts: shows the code, counting down, and the QR code.</summary>
+    public async Task SendSettings()
+    {
+        _countdown?.Stop();
+        _code.Text = _codeNote.Text = _qrNote.Text = "";
+        _qr.IsVisible = false;
+        var parts = _parts.Where(p => p.Box.IsEnabled && p.Box.IsChecked == true).Aggregate(Transfer.Parts.None, (a, p) => a | p.Part);
+        _transferStatus.Text = Localizer.Translate(_settings.Subscriptions.Count == 0 && _settings.Local.Count == 0 ? "transferNothing"
+            : parts == Transfer.Parts.None ? "transferChoose" : "transferPreparing");
+        if (_transferStatus.Text != Localizer.Translate("transferPreparing")) return;
+
+        var data = Transfer.Export(_settings, parts);
+        var png = Transfer.QrPng(Transfer.ToQrText(data));
+        if (png != null) _qr.Source = new Bitmap(new MemoryStream(png));
+        _qr.IsVisible = png != null;
+        _qrNote.Text = Localizer.Translate(png != null ? "transferQr" : "transferQrTooBig");
+        try
+        {
+            _code.Text = await Task.Run(() => Transfer.Send(data));
+            _transferStatus.Text = "";
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            _transferStatus.Text = Localizer.Translate("transferServerDown");
+            return;
+        }
+        var until = DateTime.UtcNow + Transfer.Lifetime;
+        _countdown = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        void Tick()
+        {
+            var left = until - DateTime.UtcNow;
+            if (left > TimeSpan.Zero)
+            {
+                _codeNote.Text = Localizer.Format("transferCodeNote", left.ToString(@"m\:ss"));
+                return;
+            }
+            _countdown.Stop();
+            _code.Text = "";
+            _codeNote.Text = Localizer.Translate("transferExpired");
+        }
+        _countdown.Tick += (_, _) => Tick();
+        Tick();
+        _countdown.Start();
+    }
+
+    /// <summary>Receives another device's settings by its code and adds them.</summary>
+    public async Task ReceiveSettings(string text)
+    {
+        if (Transfer.Normalize(text) is not { } code)
+        {
+            _receiveStatus.Text = Localizer.Translate("transferBadCode");
+            return;
+        }
+        try
+        {
+            var data = await Task.Run(() => Transfer.Receive(code));
+            if (data == null)
+            {
+                _receiveStatus.Text = Localizer.Translate("transferNotFound");
+                return;
+            }
+            _receiveStatus.Text = await Imported(Transfer.Import(_settings, data));
+        }
+        catch (CryptographicException)
+        {
+            _receiveStatus.Text = Localizer.Translate("transferWrongCode");
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            _receiveStatus.Text = Localizer.Translate("transferServerDown");
+        }
     }
 
     private static Button SmallButton(string key, Action click)
@@ -189,8 +328,7 @@ public class MainWindow : Window
             if (text.StartsWith(Transfer.QrPrefix))
             {
                 if (Transfer.FromQrText(text) is not { } data) throw new FormatException();
-                await Imported(Transfer.Import(_settings, data));
-                Show(Localizer.Translate("transferGot"));
+                Show(await Imported(Transfer.Import(_settings, data)));
             }
             else if (text.StartsWith("http://") || text.StartsWith("https://"))
             {
@@ -246,13 +384,21 @@ public class MainWindow : Window
         await Add(await dialog.ShowDialog<string?>(this));
     }
 
-    /// <summary>Updates the subscriptions that an import brought.</summary>
-    private async Task Imported(Transfer.Result result)
+    /// <summary>Updates the subscriptions that an import brought; tells what came.</summary>
+    private async Task<string> Imported(Transfer.Result result)
     {
         foreach (var url in result.AddedSubs)
             if (_settings.Subscriptions.FirstOrDefault(e => e.Url == url) is { } sub)
                 await UpdateSub(sub);
         Refresh();
+        var got = new List<string>();
+        if (result.AddedSubs.Count > 0 || result.Servers > 0) got.Add(Localizer.Format("gotServers", result.AddedSubs.Count, result.Servers));
+        if (result.Presets) got.Add(Localizer.Translate("gotPresets"));
+        if (result.Countries is { } countries) got.Add(Localizer.Format("gotCountries", countries));
+        if (result.Rules is { } rules) got.Add(Localizer.Format("gotRules", rules));
+        if (result.Dns) got.Add(Localizer.Translate("gotDns"));
+        var text = got.Count > 0 ? Localizer.Translate("transferGot") + " " + string.Join(", ", got) : Localizer.Translate("transferNothingNew");
+        return result.RulesSkipped > 0 ? text + " " + Localizer.Format("transferRulesSkipped", result.RulesSkipped) : text;
     }
 
     private async Task UpdateSub(SubEntry sub)
@@ -299,6 +445,14 @@ public class MainWindow : Window
         _statusBox.Background = Brush(IsRunning ? "CwSignGreen" : "CwSignGrey");
         _power.Content = Localizer.Translate(IsRunning ? "disconnect" : "connect");
         _power.IsEnabled = !IsBusy;
+
+        var available = Transfer.Available(_settings);
+        foreach (var (part, box) in _parts)
+        {
+            // A part that comes or goes is checked or cleared with it.
+            if (box.IsEnabled != available.HasFlag(part)) box.IsChecked = available.HasFlag(part);
+            box.IsEnabled = available.HasFlag(part);
+        }
 
         _groups.Children.Clear();
         foreach (var group in ServerGroups)

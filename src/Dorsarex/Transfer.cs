@@ -34,7 +34,7 @@ public static class Transfer
     public static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(10); // сколько живёт код
 
     const string Alphabet = "23456789ABCDEFGHJKLMNPQRSTUVWXYZ"; // без 0 O 1 I L
-    const string BaseUrl = "https://transfer.example/dorsarex/transfer/";
+    static string BaseUrl => Environment.GetEnvironmentVariable("DORSAREX_TRANSFER_URL") ?? "https://transfer.example/dorsarex/transfer/";
     const int Rounds = 200000;
 
     // сборка выгрузки, только выбранные куски
