@@ -152,9 +152,10 @@ public class MainWindow : Window
         _code.Text = _codeNote.Text = _qrNote.Text = "";
         _qr.IsVisible = false;
         var parts = _parts.Where(p => p.Box.IsEnabled && p.Box.IsChecked == true).Aggregate(Transfer.Parts.None, (a, p) => a | p.Part);
-        _transferStatus.Text = Localizer.Translate(_settings.Subscriptions.Count == 0 && _settings.Local.Count == 0 ? "transferNothing"
-            : parts == Transfer.Parts.None ? "transferChoose" : "transferPreparing");
-        if (_transferStatus.Text != Localizer.Translate("transferPreparing")) return;
+        var problem = _settings.Subscriptions.Count == 0 && _settings.Local.Count == 0 ? "transferNothing"
+            : parts == Transfer.Parts.None ? "transferChoose" : null;
+        _transferStatus.Text = Localizer.Translate(problem ?? "transferPreparing");
+        if (problem != null) return;
 
         var data = Transfer.Export(_settings, parts);
         var png = Transfer.QrPng(Transfer.ToQrText(data));

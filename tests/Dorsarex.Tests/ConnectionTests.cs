@@ -73,6 +73,9 @@ public class ConnectionTests
         Assert.StartsWith("server switched in", window.SignText);
         await window.TogglePower();
         Assert.False(window.IsRunning);
+        await window.TogglePower();
+        await window.StopForExit();
+        Assert.False(window.IsRunning);
         stop.Cancel();
     }
 
