@@ -8,12 +8,10 @@ using System.Threading.Tasks;
 
 namespace Dorsarex;
 
-/// <summary>A failed call to the service: Key is the text's key, Detail the service's own error.</summary>
+/// <summary>A failed call to the service: key names its text, detail is the service's own error.</summary>
 public class ServiceException(string key, string? detail = null) : Exception(detail ?? key)
 {
-    public string Key { get; } = key;
-    public string Text => Localizer.Translate(Key) + (Detail != null ? ": " + Detail : "");
-    public string? Detail { get; } = detail;
+    public string Text { get; } = Localizer.Translate(key) + (detail != null ? ": " + detail : "");
 }
 
 // The Dorsarex service runs Xray; it takes one JSON line a command over a named pipe.
