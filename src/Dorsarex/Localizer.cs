@@ -1,20 +1,4 @@
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO.Pipes;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Net.Http.Headers;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Layout;
-using Avalonia.Media;
-using QRCoder;
-using IO = System.IO;
 
 namespace Dorsarex;
 
