@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using QRCoder;
@@ -61,9 +60,9 @@ public static class Transfer
             };
         }
         if (parts.HasFlag(Parts.Countries))
-            routing["countries"] = new JsonArray(r.Countries.Select(c => (JsonNode)new JsonObject { ["code"] = c.Code, ["enabled"] = c.Enabled, ["target"] = TargetJson(c.Target) }).ToArray());
+            routing["countries"] = new JsonArray(r.Countries.Select(c => new JsonObject { ["code"] = c.Code, ["enabled"] = c.Enabled, ["target"] = TargetJson(c.Target) }).ToArray());
         if (parts.HasFlag(Parts.Rules))
-            routing["rules"] = new JsonArray(r.Rules.Select(x => (JsonNode)new JsonObject
+            routing["rules"] = new JsonArray(r.Rules.Select(x => new JsonObject
             {
                 ["label"] = x.Label, ["domains"] = Strings(x.Domains), ["ips"] = Strings(x.Ips), ["port"] = x.Port,
                 ["network"] = x.Network, ["protocols"] = Strings(x.Protocols), ["programs"] = Strings(x.Processes),
@@ -183,7 +182,7 @@ public static class Transfer
     static Target TargetOf(JsonNode? n) => n is JsonObject o
         ? new Target { Kind = o["kind"]?.GetValue<string>() is { Length: > 0 } k ? k : "direct", Sub = o["sub"]?.GetValue<string>() ?? "", Name = o["name"]?.GetValue<string>() ?? "" }
         : new Target();
-    static JsonArray Strings(IEnumerable<string> list) => new(list.Select(x => (JsonNode)JsonValue.Create(x)!).ToArray());
+    static JsonArray Strings(IEnumerable<string> list) => new(list.Select(x => JsonValue.Create(x)).ToArray());
     static List<string> StringList(JsonNode? n) => (n as JsonArray ?? new JsonArray()).Select(x => x is JsonValue v && v.TryGetValue(out string? t) ? t : null).Where(t => !string.IsNullOrEmpty(t)).Select(t => t!).ToList();
     static bool Bool(JsonObject o, string key, bool fallback) => o[key] is JsonValue v && v.TryGetValue(out bool b) ? b : fallback;
 
